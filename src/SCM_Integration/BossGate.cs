@@ -159,6 +159,11 @@ namespace BossGate
             {
                 Logger.LogWarning("The settings panel could not start: " + ex.Message);
             }
+            new Terminal.ConsoleCommand("bossgate", "Opens the BossGate settings panel.", delegate (Terminal.ConsoleEventArgs args)
+            {
+                args.Context.AddString(BossGatePanel.TryOpenFromCommand());
+            });
+            SCMPanel.Register("bossgate");
 
             Harmony harmony = new Harmony(ModGuid);
             foreach (Type type in typeof(BossGatePlugin).Assembly.GetTypes())
