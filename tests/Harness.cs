@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -19,7 +20,9 @@ namespace Tests
 
         public readonly string Folder;
 
-        public GameProcess(string folder, params string[] args)
+        public GameProcess(string folder, params string[] args) : this(folder, (IEnumerable<string>)args) { }
+
+        public GameProcess(string folder, IEnumerable<string> args)
         {
             Folder = folder;
             var start = new ProcessStartInfo("dotnet")
