@@ -74,9 +74,6 @@ namespace Tests
 
         public string Output { get { lock (_output) return _output.ToString(); } }
 
-        /// <summary>The output not yet passed by WaitFor.</summary>
-        public string Unread { get { return Output.Substring(_cursor); } }
-
         public void Send(string line) { _process.StandardInput.WriteLine(line); }
 
         /// <summary>Waits for the text after what earlier waits passed, and moves past it.</summary>

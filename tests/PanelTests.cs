@@ -73,6 +73,14 @@ namespace Tests
             game.Run("click Keep editing");
             game.Run("click Discard changes");
             Assert.DoesNotContain("changed   [1 - General] LockAllBosses", game.Run("screen"));
+
+            game.Run("click Unlock days");
+            game.Run("click Page defaults");
+            Assert.Contains("changed   [2 - Boss Unlock Day] 2 - The Elder", game.Run("screen"));
+            game.Run("click Undo"); // the first card's, Eikthyr
+            string undone = game.Run("screen");
+            Assert.DoesNotContain("changed   [2 - Boss Unlock Day] 1 - Eikthyr", undone);
+            Assert.Contains("changed   [2 - Boss Unlock Day] 2 - The Elder", undone);
         }
 
         // A dedicated server whose adminlist.txt holds that platform id.

@@ -27,8 +27,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text = "";
-        public GUIContent() { }
-        public GUIContent(string text) { this.text = text; }
         public static GUIContent none { get { return new GUIContent(); } }
     }
 
