@@ -124,7 +124,8 @@ namespace Example
             {
                 case "day":
                     if (!_net.IsServer()) { Console.WriteLine("Only the server sets the day."); return; }
-                    _net.SetNetTime(int.Parse(rest) * EnvMan.instance.m_dayLengthSec);
+                    if (!int.TryParse(rest, out int day)) { Console.WriteLine("No day " + rest + "."); return; }
+                    _net.SetNetTime(day * EnvMan.instance.m_dayLengthSec);
                     Console.WriteLine("[Game] Day " + rest + ".");
                     return;
                 case "offer":
@@ -152,7 +153,8 @@ namespace Example
                     foreach (char c in rest) EngineLoop.Input(new Event { type = EventType.KeyDown, character = c });
                     return;
                 case "key":
-                    EngineLoop.Input(new Event { type = EventType.KeyDown, keyCode = (KeyCode)Enum.Parse(typeof(KeyCode), rest, true) });
+                    if (!Enum.TryParse(rest, true, out KeyCode key)) { Console.WriteLine("No key " + rest + "."); return; }
+                    EngineLoop.Input(new Event { type = EventType.KeyDown, keyCode = key });
                     return;
             }
             if (!_console.TryRunCommand(line)) Console.WriteLine("Unknown command: " + words[0]);

@@ -1406,7 +1406,7 @@ namespace BossGate
                 // Single player / hosting: applied here directly.
                 string error;
                 bool ok = PanelAdmin.Apply(pairs, "the host '" + LocalPlayerName() + "'", out error);
-                foreach (var s in changed) _draft.Remove(s);
+                foreach (var s in changed) if (ok || !IsChanged(s)) _draft.Remove(s);  // a value not applied stays a draft
                 _version++;
                 Toast(ok ? Tx(Ui_Saved) : Tx(Ui_SaveFailed).Replace("{Reason}", error ?? "?"), ok ? 1 : 2);
                 return;
