@@ -68,6 +68,7 @@ namespace Tests
             game.Run("click Overview");
             game.Run("click ON"); // the master lock, as a draft
             Assert.Contains("changed   [1 - General] LockAllBosses", game.Run("screen"));
+            Assert.Contains("No key Escap.", game.Run("key Escap"));
             game.Run("key Escape");
             Assert.Contains("Close without saving?", game.Run("screen"));
             game.Run("click Keep editing");

@@ -31,6 +31,7 @@ namespace Tests
         public void AnAltarRefusesBeforeItsUnlockDayAndSummonsFromIt()
         {
             using var game = Single("[2 - Boss Unlock Day]\n2 - The Elder = 10\n7 - Fader = 10\n");
+            Assert.Contains("No day soon.", game.Run("day soon"));
             game.Run("day 3");
             string refused = game.Run("offer TheElder");
             Assert.Contains("[Center] The Elder unlocks on day 10 / Current day: 3", refused);
