@@ -68,7 +68,7 @@ namespace BossGate
             pkg.Write(BossGatePlugin.PortalItemsRequireBossKill.Value);
             pkg.Write(BossGatePlugin.RequirePreviousBossDefeated.Value);
             pkg.Write(BossGatePlugin.PerPlayerProgress.Value);
-            pkg.Write(1);
+            pkg.Write(PanelAdmin.Protocol);
             return pkg;
         }
 

@@ -505,7 +505,7 @@ namespace BossGate
                 return;
             }
             _isRemote = !znet.IsServer();
-            _serverSupports = !_isRemote || BossGatePlugin.ServerPanelProtocol >= 1;
+            _serverSupports = !_isRemote || BossGatePlugin.ServerPanelProtocol >= PanelAdmin.Protocol;
             bool adminOk = !_isRemote || _serverAnswer > 0;
             bool was = _canEdit;
             _canEdit = _cheat && _serverSupports && adminOk && (!_isRemote || _valuesKnown);
@@ -518,7 +518,7 @@ namespace BossGate
                 if (_readWanted || (!_valuesKnown && Time.unscaledTime - _readSentAt > 5f))
                 {
                     // At most one request per half second; a refused send is retried later.
-                    if (Time.unscaledTime - _readSentAt > 0.5f && PanelAdmin.Send(3, null, out int requestId))
+                    if (Time.unscaledTime - _readSentAt > 0.5f && PanelAdmin.Send(PanelAdmin.OpRead, null, out int requestId))
                     {
                         _readSentAt = Time.unscaledTime;
                         _readWanted = false;
@@ -1309,7 +1309,7 @@ namespace BossGate
             try
             {
                 if (!_open) return;
-                if (status == 1)  // the server refuses this player
+                if (status == PanelAdmin.StatusNotAdmin)  // the server refuses this player
                 {
                     bool ours = requestId != 0 && requestId == _pendingId;
                     _serverAnswer = -1;
@@ -1320,7 +1320,7 @@ namespace BossGate
                     if (ours) Toast(Tx(Ui_NotAdmin), 2);
                     return;
                 }
-                if (status == 0) _serverAnswer = 1;  // it runs BossGate: take its word for admin status
+                if (status == PanelAdmin.StatusOk) _serverAnswer = 1;  // it runs BossGate: take its word for admin status
 
                 if (values != null && values.Count > 0)
                 {
@@ -1349,9 +1349,9 @@ namespace BossGate
 
                 if (requestId == 0 || requestId != _pendingId) return;  // not the answer to our pending request
                 _pendingId = 0;
-                if (status == 0)
+                if (status == PanelAdmin.StatusOk)
                 {
-                    if (op == 1)  // Set
+                    if (op == PanelAdmin.OpSet)
                     {
                         // A change typed while the answer was waiting stays a draft; only the values
                         // that were actually sent are dropped from the draft.
@@ -1364,7 +1364,7 @@ namespace BossGate
                         Toast(string.IsNullOrEmpty(message) ? Tx(Ui_SavedServer) : Tx(Ui_SaveFailed).Replace("{Reason}", message),
                               string.IsNullOrEmpty(message) ? 1 : 2);
                     }
-                    else if (op == 2)  // Reload
+                    else if (op == PanelAdmin.OpReload)
                     {
                         _draft.Clear();
                         _fieldText.Clear();
@@ -1412,7 +1412,7 @@ namespace BossGate
                 return;
             }
             int requestId;
-            if (!PanelAdmin.Send(1, pairs, out requestId)) { Toast(Tx(Ui_NoAnswer), 2); return; }
+            if (!PanelAdmin.Send(PanelAdmin.OpSet, pairs, out requestId)) { Toast(Tx(Ui_NoAnswer), 2); return; }
             _pendingId = requestId;
             _pendingSince = Time.unscaledTime;
             _pendingSettings.Clear();
@@ -1435,7 +1435,7 @@ namespace BossGate
                 return;
             }
             int requestId;
-            if (!PanelAdmin.Send(2, null, out requestId)) { Toast(Tx(Ui_NoAnswer), 2); return; }
+            if (!PanelAdmin.Send(PanelAdmin.OpReload, null, out requestId)) { Toast(Tx(Ui_NoAnswer), 2); return; }
             _pendingId = requestId;
             _pendingSince = Time.unscaledTime;
             _pendingSettings.Clear();
