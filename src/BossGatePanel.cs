@@ -664,13 +664,13 @@ namespace BossGate
             return _byEntry.TryGetValue(entry, out setting) ? Shown(setting) : entry.BoxedValue;
         }
 
-        private static bool B(ConfigEntryBase entry)
+        private static bool BoolOf(ConfigEntryBase entry)
         {
             object value = ValueOf(entry);
             return value is bool && (bool)value;
         }
 
-        private static int I(ConfigEntryBase entry)
+        private static int IntOf(ConfigEntryBase entry)
         {
             object value = ValueOf(entry);
             return value is int ? (int)value : 0;
@@ -922,9 +922,9 @@ namespace BossGate
 
         private static void ComputeAlerts()
         {
-            bool locked = B(BossGatePlugin.LockAllBosses);
-            bool previous = B(BossGatePlugin.RequirePreviousBossDefeated);
-            bool portals = B(BossGatePlugin.PortalItemsRequireBossKill);
+            bool locked = BoolOf(BossGatePlugin.LockAllBosses);
+            bool previous = BoolOf(BossGatePlugin.RequirePreviousBossDefeated);
+            bool portals = BoolOf(BossGatePlugin.PortalItemsRequireBossKill);
 
             if (locked)
             {
@@ -938,7 +938,7 @@ namespace BossGate
             {
                 if (boss.Day == null) continue;
                 if (locked) AddAlert(boss.Day, AlertLevel.NoEffect, Tx(W_LockNoEffect));
-                int day = I(boss.Day);
+                int day = IntOf(boss.Day);
                 if (!previous && !locked && highestBoss != null && day < highest)
                     AddAlert(boss.Day, AlertLevel.Warning,
                         Tx(W_DayBeforePrev)
@@ -951,7 +951,7 @@ namespace BossGate
             if (!previous && !portals)
                 AddAlert(BossGatePlugin.PerPlayerProgress, AlertLevel.NoEffect, Tx(W_PerPlayerUnused));
 
-            if (!B(BossGatePlugin.KickClientsWithoutMod))
+            if (!BoolOf(BossGatePlugin.KickClientsWithoutMod))
                 AddAlert(BossGatePlugin.KickClientsWithoutMod, AlertLevel.Warning, Tx(W_KickOff));
 
             // Anything that cannot be applied: the same checker the save uses, run on the value
@@ -977,10 +977,10 @@ namespace BossGate
         /// </summary>
         private static void ComputeExamples()
         {
-            bool locked = B(BossGatePlugin.LockAllBosses);
-            bool previous = B(BossGatePlugin.RequirePreviousBossDefeated);
-            bool perPlayer = B(BossGatePlugin.PerPlayerProgress);
-            bool portals = B(BossGatePlugin.PortalItemsRequireBossKill);
+            bool locked = BoolOf(BossGatePlugin.LockAllBosses);
+            bool previous = BoolOf(BossGatePlugin.RequirePreviousBossDefeated);
+            bool perPlayer = BoolOf(BossGatePlugin.PerPlayerProgress);
+            bool portals = BoolOf(BossGatePlugin.PortalItemsRequireBossKill);
             int day = BossGatePlugin.GetCurrentDay();
             int total = BossGatePlugin.Bosses.Count;
 
@@ -1010,7 +1010,7 @@ namespace BossGate
                 t.Icons.Clear();
                 foreach (var boss in BossGatePlugin.Bosses)
                 {
-                    int bossDay = boss.Day != null ? I(boss.Day) : 0;
+                    int bossDay = boss.Day != null ? IntOf(boss.Day) : 0;
                     string dayText = bossDay > 0 ? Num(bossDay) : Colored(HexDim, "0");
                     bool worldDone = WorldDefeated(boss);
                     string defeatedText = worldDone ? Colored(HexOk, Tx(St_Yes)) : Tx(St_No);
@@ -1044,7 +1044,7 @@ namespace BossGate
             {
                 if (boss.Day == null) continue;
                 string bossName = BossGatePlugin.BossName(boss);
-                int bossDay = I(boss.Day);
+                int bossDay = IntOf(boss.Day);
                 string text;
                 if (bossDay <= 0) text = Tx(Ex_DayNone).Replace("{Boss}", bossName);
                 else if (day >= bossDay) text = Tx(Ex_DayOpen).Replace("{Today}", Num(day)).Replace("{Boss}", bossName);
@@ -1133,7 +1133,7 @@ namespace BossGate
                     ? Tx(Ex_PortalOn).Replace("{N}", Num(releasedToday)).Replace("{Total}", Num(PortalGate.Groups.Count)) : Tx(Ex_PortalOff));
             }
 
-            if (B(BossGatePlugin.KickClientsWithoutMod))
+            if (BoolOf(BossGatePlugin.KickClientsWithoutMod))
                 Example(BossGatePlugin.KickClientsWithoutMod, Tx(Ex_KickOn));
         }
 
