@@ -111,7 +111,7 @@ namespace BossGate
         private static bool TryReadInt(ZPackage pkg, out int value)
         {
             value = 0;
-            try { value = pkg.ReadInt(); return true; } catch { value = 0; return false; }
+            try { value = pkg.ReadInt(); return true; } catch { return false; }
         }
 
         private static void OnConfig(ZRpc rpc, ZPackage pkg)

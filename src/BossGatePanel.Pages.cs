@@ -402,7 +402,7 @@ namespace BossGate
             int number = value is int ? (int)value : 0;
             float boxW = 76f * _scale, boxH = 28f * _scale;
             var sliderRect = new Rect(control.x, control.y, control.width - boxW - 12f * _scale, boxH);
-            float left = Mathf.Min((float)number, s.SliderMax);
+            float left = Mathf.Min(number, s.SliderMax);
             float dragged = Slider(sliderRect, left, s.Min, s.SliderMax);
             if (dragged != left)
             {

@@ -19,7 +19,7 @@ namespace BossGate
         public const string ModVersion = "1.1.2";
 
         internal static ManualLogSource Log;
-        internal static BepInEx.Configuration.ConfigFile Cfg;
+        internal static ConfigFile Cfg;
 
         internal static readonly List<BossInfo> Bosses = new List<BossInfo>();
         internal static readonly Dictionary<string, int> SyncedDays = new Dictionary<string, int>();
@@ -201,8 +201,8 @@ namespace BossGate
         {
             try
             {
-                var orphanProp = HarmonyLib.AccessTools.Property(typeof(BepInEx.Configuration.ConfigFile), "OrphanedEntries");
-                var orphans = orphanProp != null ? orphanProp.GetValue(Config, null) as Dictionary<BepInEx.Configuration.ConfigDefinition, string> : null;
+                var orphanProp = AccessTools.Property(typeof(ConfigFile), "OrphanedEntries");
+                var orphans = orphanProp != null ? orphanProp.GetValue(Config, null) as Dictionary<ConfigDefinition, string> : null;
                 if (orphans == null || orphans.Count == 0)
                 {
                     return;
@@ -219,9 +219,9 @@ namespace BossGate
             }
         }
 
-        private void MoveSetting(Dictionary<BepInEx.Configuration.ConfigDefinition, string> orphans, string oldSection, string newSection, string key)
+        private void MoveSetting(Dictionary<ConfigDefinition, string> orphans, string oldSection, string newSection, string key)
         {
-            var oldDef = new BepInEx.Configuration.ConfigDefinition(oldSection, key);
+            var oldDef = new ConfigDefinition(oldSection, key);
             string value;
             if (!orphans.TryGetValue(oldDef, out value))
             {
@@ -229,7 +229,7 @@ namespace BossGate
             }
             orphans.Remove(oldDef);
 
-            var newDef = new BepInEx.Configuration.ConfigDefinition(newSection, key);
+            var newDef = new ConfigDefinition(newSection, key);
             if (!orphans.ContainsKey(newDef))
             {
                 orphans[newDef] = value;
@@ -726,9 +726,9 @@ namespace BossGate
                 if (inst != null && _getLang != null)
                 {
                     object r = _getLang.Invoke(inst, null);
-                    if (r is string && ((string)r).Length > 0)
+                    if (r is string s && s.Length > 0)
                     {
-                        return (string)r;
+                        return s;
                     }
                 }
             }
@@ -748,9 +748,9 @@ namespace BossGate
                 if (inst != null && _localize != null)
                 {
                     object r = _localize.Invoke(inst, new object[] { text });
-                    if (r is string && ((string)r).Length > 0)
+                    if (r is string s && s.Length > 0)
                     {
-                        return (string)r;
+                        return s;
                     }
                 }
             }
